@@ -8,7 +8,6 @@ using Calbevex.Software.Cdnlib.Util;
 using Calbevex.Software.Cdnlib.Util.Delegates;
 using Calbevex.Software.Cdnlib.Protocol;
 using Calbevex.EDL.Trace;
-using Calbevex.EDL.Database;
 using System.Collections.Generic;
 using Calbevex.EDL;
 

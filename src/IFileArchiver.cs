@@ -1,0 +1,7 @@
+namespace Calbevex.EDL.TraceService
+{
+    public interface IFileArchiver
+    {
+        string Archive(string filePath);
+    }
+}

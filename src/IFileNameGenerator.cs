@@ -1,0 +1,7 @@
+namespace Calbevex.EDL.TraceService
+{
+    public interface IFileNameGenerator
+    {
+        string Generate(string existingFilePathOrName);
+    }
+}
