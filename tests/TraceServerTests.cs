@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Calbevex.EDL.Trace;
+using Xunit;
+
+namespace Calbevex.EDL.TraceService.Tests
+{
+    public class TraceServerTests
+    {
+        [Fact]
+        public void ByteModeHandsEachFrameToTheConsumerAndReturnsOnceStopped()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Socket client = TestEnv.Connect(((IPEndPoint) listener.LocalEndpoint).Port);
+            Socket served = listener.AcceptSocket();
+            listener.Stop();
+
+            List<byte[]> frames = new List<byte[]>();
+            ManualResetEvent stop = new ManualResetEvent(false);
+            AutoResetEvent consumed = new AutoResetEvent(false);
+            Thread thread = new Thread(() => new TraceServer(served, 100, 10000).Serve(
+                new TraceProtocolByteConsumer(frame => { lock (frames) { frames.Add(frame); } return true; }),
+                () => stop.WaitOne(0),
+                consumed));
+            thread.Start();
+
+            byte[] first = TelviniaTraceProtocol.Protocol.Serialize(TestEnv.Trace("first"));
+            byte[] second = TelviniaTraceProtocol.Protocol.Serialize(new TelviniaTraceFileCopyRequest("/tmp/copy.trc"));
+            byte[] both = new byte[first.Length + second.Length];
+            first.CopyTo(both, 0);
+            second.CopyTo(both, first.Length);
+            client.Send(both);
+
+            TestEnv.WaitFor(() => { lock (frames) { return frames.Count == 2; } });
+            Assert.Equal(first, frames[0]);
+            Assert.Equal(second, frames[1]);
+            Assert.True(consumed.WaitOne(0));
+
+            stop.Set();
+            Assert.True(thread.Join(10000));
+            client.Close();
+        }
+    }
+}
