@@ -10,7 +10,7 @@ namespace Calbevex.EDL.TraceService.Tests
     {
         private static readonly Type ServiceType = typeof(TraceProcessor).Assembly.GetType("Calbevex.EDL.TraceService.TraceService");
 
-        private readonly string _dir = Path.Combine(TestEnv.Root, Guid.NewGuid().ToString("N"));
+        private readonly string _dir = TestEnv.NewDir();
 
         // as mono-service calls the service's protected OnStart and OnStop
         private static void Call(object service, string method, params object[] args)
@@ -28,7 +28,6 @@ namespace Calbevex.EDL.TraceService.Tests
         [Fact]
         public void StartsListeningOnTheTracingAddressAndClosesTheTraceFileAtStop()
         {
-            Directory.CreateDirectory(_dir);
             int port = TestEnv.FreePort();
             string traceFile = Path.Combine(_dir, "trace.trc");
             string config = TestEnv.ConfigFile(_dir, "TraceFile=" + traceFile, "TraceFileSize=4096");
@@ -47,7 +46,6 @@ namespace Calbevex.EDL.TraceService.Tests
         public void AMissingTraceFolderStopsTheStartWithItsErrorInTheServiceLog()
         {
             string missing = Path.Combine(_dir, "missing");
-            Directory.CreateDirectory(_dir);
             string config = TestEnv.ConfigFile(_dir, "TraceFile=" + Path.Combine(missing, "trace.trc"), "TraceServerPort=" + TestEnv.FreePort());
 
             Assert.Throws<DirectoryNotFoundException>(() => Call(Activator.CreateInstance(ServiceType), "OnStart", new object[] { new[] { "-config", config } }));
