@@ -297,6 +297,14 @@ namespace Calbevex.EDL.TraceService
 
         private void CopyTraceFile(string fileSavePath)
         {
+            // copies stay in the trace file's folder
+            string folder = System.IO.Path.GetFullPath(System.IO.Path.GetDirectoryName(_traceConfig.TraceFile.FilePath)) + System.IO.Path.DirectorySeparatorChar;
+
+            if (!System.IO.Path.GetFullPath(fileSavePath).StartsWith(folder, StringComparison.Ordinal))
+            {
+                throw new UnauthorizedAccessException(fileSavePath);
+            }
+
             lock (_traceFileLock)
             {
                 System.IO.File.Copy(_traceConfig.TraceFile.FilePath, fileSavePath, true);

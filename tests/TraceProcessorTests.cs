@@ -70,10 +70,19 @@ namespace Calbevex.EDL.TraceService.Tests
 
                 conn.Write(new TelviniaTraceFileCopyRequest(Path.Combine(_dir, "missing", "copy.trc")));
                 Assert.False(((TelviniaTraceFileCopyResponse) conn.Read()).Copied);
+
+                // a file outside the trace file's folder is left as it is
+                string outside = Path.Combine(TestEnv.NewDir(), "copy.trc");
+                File.WriteAllText(outside, "kept");
+                conn.Write(new TelviniaTraceFileCopyRequest(outside));
+                Assert.False(((TelviniaTraceFileCopyResponse) conn.Read()).Copied);
+                Assert.Equal("kept", File.ReadAllText(outside));
             }
 
             _processor.EndProcessing();
-            Assert.Contains("DirectoryNotFoundException", _errors.Single());
+            Assert.Equal(2, _errors.Count);
+            Assert.Contains("DirectoryNotFoundException", _errors[0]);
+            Assert.Contains("UnauthorizedAccessException", _errors[1]);
         }
     }
 }
