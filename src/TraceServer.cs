@@ -22,6 +22,9 @@ namespace Calbevex.EDL.TraceService
     //*****************************
     public class TraceServer
     {
+        // no message is larger than a trace file of the default size
+        private const int MaxMessageLength = TraceFile.DefaultFileSize;
+
         private Socket _socket;
         private int _messageReceiveTimeout;
         private int _stopCheckInterval = 1000;
@@ -71,6 +74,11 @@ namespace Calbevex.EDL.TraceService
                                 byte command = telviniaSocket.ReadByte();
                                 byte[] len = telviniaSocket.ReadBytes(4);
                                 int length = Transform.ToInt(len, 0);
+
+                                if (length < 0 || length > MaxMessageLength)
+                                {
+                                    throw new InvalidDataException(string.Format(TraceServiceRes.MessageLengthOutOfRangeErrorFmt, length, MaxMessageLength));
+                                }
 
                                 writer.Write(command);
                                 writer.Write(len);

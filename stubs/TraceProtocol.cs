@@ -184,6 +184,9 @@ namespace Calbevex.EDL.Trace
 
     public class TelviniaTraceProtocolConnection
     {
+        // as large as the service's default trace file
+        private const int MaxPayloadLength = 104857600;
+
         private readonly Socket _socket;
         private readonly IsTrue _isStopped;
         private readonly int _stopCheckInterval;
@@ -207,7 +210,14 @@ namespace Calbevex.EDL.Trace
         {
             byte[] command = this.Receive(1, MessageStartTimeout);
             byte[] length = this.Receive(4, MessageReceiveTimeout);
-            byte[] payload = this.Receive(Transform.ToInt(length, 0), MessageReceiveTimeout);
+            int count = Transform.ToInt(length, 0);
+
+            if (count < 0 || count > MaxPayloadLength)
+            {
+                throw new InvalidDataException("A message announced a length of " + count + " bytes");
+            }
+
+            byte[] payload = this.Receive(count, MessageReceiveTimeout);
 
             byte[] frame = new byte[5 + payload.Length];
             frame[0] = command[0];

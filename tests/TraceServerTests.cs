@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -9,14 +11,22 @@ namespace Calbevex.EDL.TraceService.Tests
 {
     public class TraceServerTests
     {
-        [Fact]
-        public void ByteModeHandsEachFrameToTheConsumerAndReturnsOnceStopped()
+        // a connected client and the server's end of it
+        private static Socket Accept(out Socket client)
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Socket client = TestEnv.Connect(((IPEndPoint) listener.LocalEndpoint).Port);
+            client = TestEnv.Connect(((IPEndPoint) listener.LocalEndpoint).Port);
             Socket served = listener.AcceptSocket();
             listener.Stop();
+            return served;
+        }
+
+        [Fact]
+        public void ByteModeHandsEachFrameToTheConsumerAndReturnsOnceStopped()
+        {
+            Socket client;
+            Socket served = Accept(out client);
 
             List<byte[]> frames = new List<byte[]>();
             ManualResetEvent stop = new ManualResetEvent(false);
@@ -41,6 +51,20 @@ namespace Calbevex.EDL.TraceService.Tests
 
             stop.Set();
             Assert.True(thread.Join(10000));
+            client.Close();
+        }
+
+        [Fact]
+        public void ByteModeRefusesALengthBeyondAnyMessage()
+        {
+            Socket client;
+            Socket served = Accept(out client);
+            Stopwatch clock = Stopwatch.StartNew();
+
+            client.Send(new byte[] { 1, 0x7F, 0xFF, 0xFF, 0xFF });
+
+            Assert.Throws<InvalidDataException>(() => new TraceServer(served, 100, 10000).Serve(
+                new TraceProtocolByteConsumer(frame => true), () => clock.ElapsedMilliseconds > 5000));
             client.Close();
         }
     }
