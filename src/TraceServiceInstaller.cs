@@ -86,6 +86,7 @@ namespace Calbevex.EDL.TraceService
 			catch(Exception ex)
 			{
 				InstallLog("TraceService Install: " + ex.Message);
+				throw;
 			}
 		}
 
@@ -98,6 +99,7 @@ namespace Calbevex.EDL.TraceService
 			catch(Exception ex)
 			{
 				InstallLog("TraceService Uninstall: " + ex.Message);
+				throw;
 			}
 		}
 
