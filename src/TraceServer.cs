@@ -108,7 +108,7 @@ namespace Calbevex.EDL.TraceService
 
             conn.MessageStartTimeout = -1;
 
-            conn.MessageReceiveTimeout = 10000;
+            conn.MessageReceiveTimeout = _messageReceiveTimeout;
             
             while (!isStopped())
             {

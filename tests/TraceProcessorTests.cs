@@ -17,7 +17,7 @@ namespace Calbevex.EDL.TraceService.Tests
 
         public TraceProcessorTests()
         {
-            string config = TestEnv.ConfigFile(_dir, "TraceFile=" + Path.Combine(_dir, "trace.trc"), "TraceFileSize=65536", "TraceServerPort=" + _port);
+            string config = TestEnv.ConfigFile(_dir, "TraceFile=" + Path.Combine(_dir, "trace.trc"), "TraceFileSize=65536", "MessageReceiveTimeout=10000", "TraceServerPort=" + _port);
             _processor = new TraceProcessor(new TraceServiceConfig(new SysConfig(config), null), error => { lock (_errors) { _errors.Add(error); } });
             _processor.StopCheckInterval = 100;
         }

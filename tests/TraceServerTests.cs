@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -65,6 +66,21 @@ namespace Calbevex.EDL.TraceService.Tests
 
             Assert.Throws<InvalidDataException>(() => new TraceServer(served, 100, 10000).Serve(
                 new TraceProtocolByteConsumer(frame => true), () => clock.ElapsedMilliseconds > 5000));
+            client.Close();
+        }
+
+        [Fact]
+        public void AMessageLeftUnfinishedTimesOutAfterTheMessageReceiveTimeout()
+        {
+            Socket client;
+            Socket served = Accept(out client);
+            Stopwatch clock = Stopwatch.StartNew();
+
+            client.Send(new byte[] { 1, 0, 0, 0, 10 });
+
+            Assert.Throws<TimeoutException>(() => new TraceServer(served, 100, 500).Serve(
+                new TraceProtocolMessageConsumer((message, conn) => true), () => false));
+            Assert.InRange(clock.ElapsedMilliseconds, 400, 5000);
             client.Close();
         }
     }
