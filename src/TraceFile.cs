@@ -23,9 +23,9 @@ namespace Calbevex.EDL.TraceService
             // start otherwise the log information will not be stored
             if (config != null)
             {
-                if (!Directory.Exists(Path.GetDirectoryName(config.TraceFile.GetValue())))
+                if (!Directory.Exists(Path.GetDirectoryName(this.GetFilePath(config))))
                 {
-                    throw new DirectoryNotFoundException(Path.GetDirectoryName(config.TraceFile.GetValue()));
+                    throw new DirectoryNotFoundException(Path.GetDirectoryName(this.GetFilePath(config)));
                 }
             }
 

@@ -56,6 +56,15 @@ namespace Calbevex.EDL.TraceService.Tests
         }
 
         [Fact]
+        public void AnEmptyTraceFileSettingTakesTheDefaultPathBesideTheConfigFolder()
+        {
+            using (TraceFile file = new TraceFile(new SysConfig(TestEnv.ConfigFile(_dir, "TraceFile=", "TraceFileSize=4096"))))
+            {
+                Assert.Equal(4096, new FileInfo(Path.Combine(TestEnv.Root, "logs", "TelviniaTrace.trc")).Length);
+            }
+        }
+
+        [Fact]
         public void ADamagedFileIsMadeAnewWithTheErrorRecorded()
         {
             string path = Path.Combine(_dir, "trace.trc");
