@@ -85,7 +85,7 @@ namespace Calbevex.EDL.TraceService
         private void InitializeComponent()
         {
             components = new Container();
-            this.ServiceName = "TraceService";
+            this.ServiceName = SvcName;
         }
         #endregion
     }
