@@ -133,8 +133,8 @@ namespace Calbevex.EDL.TraceService
             _stopped = false;
             _processed = true;
 
-            _traceConfig.TcpServer.Start();
             _traceConfig.TcpServer.ConnHandler += this.OnConnected;
+            _traceConfig.TcpServer.Start();
         }
 
         private void StopServer()  // throws Exception
