@@ -203,6 +203,13 @@ namespace Calbevex.EDL.TraceService
             finally
             {
                 stopEvent.Set();
+
+                lock (_stopEvents)
+                {
+                    _stopEvents.Remove(stopEvent);
+                }
+
+                stopEvent.Close();
             }
         }
 
