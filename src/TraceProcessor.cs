@@ -94,6 +94,7 @@ namespace Calbevex.EDL.TraceService
             catch (Exception ex)
             {
                 ProcessError(ex.ToString());
+                throw;
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using Xunit;
@@ -43,13 +44,21 @@ namespace Calbevex.EDL.TraceService.Tests
         }
 
         [Fact]
-        public void AMissingTraceFolderStopsTheStartWithItsErrorInTheServiceLog()
+        public void AMissingTraceFolderOrATakenPortStopsTheStartWithItsErrorInTheServiceLog()
         {
             string missing = Path.Combine(_dir, "missing");
             string config = TestEnv.ConfigFile(_dir, "TraceFile=" + Path.Combine(missing, "trace.trc"), "TraceServerPort=" + TestEnv.FreePort());
 
             Assert.Throws<DirectoryNotFoundException>(() => Call(Activator.CreateInstance(ServiceType), "OnStart", new object[] { new[] { "-config", config } }));
             Assert.Contains("DirectoryNotFoundException: " + missing, File.ReadAllText(Path.Combine(TestEnv.Root, "logs", "TraceServiceLog.txt")));
+
+            TcpListener taken = new TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            config = TestEnv.ConfigFile(_dir, "TraceFile=" + Path.Combine(_dir, "trace.trc"), "TraceFileSize=4096");
+
+            Assert.Throws<SocketException>(() => Call(Activator.CreateInstance(ServiceType), "OnStart", new object[] { new[] { "-config", config, "-address", taken.LocalEndpoint.ToString() } }));
+            Assert.Contains("SocketException", File.ReadAllText(Path.Combine(TestEnv.Root, "logs", "TraceServiceLog.txt")));
+            taken.Stop();
         }
     }
 }
