@@ -86,7 +86,7 @@ namespace Calbevex.EDL.TraceService
             }
             catch (TraceFileInitializationException)
             {
-                config.TraceFile.SetValue(_fileNameGenerator.Generate(config.TraceFile.GetValue()));
+                config.TraceFile.SetValue(_fileNameGenerator.Generate(String.IsNullOrEmpty(config.TraceFile.GetValue()) ? TraceFile.DefaultFilePath : config.TraceFile.GetValue()));
                 traceFile = new TraceFile(config);
                 traceFile.InitializationErrors.Add(TraceServiceRes.CorruptedTraceFileError);
                 traceFile.InitializationErrors.Add(string.Format(TraceServiceRes.TraceFileRenamedMsgFmt, System.IO.Path.GetFileName(traceFile.FilePath)));

@@ -56,12 +56,20 @@ namespace Calbevex.EDL.TraceService.Tests
         }
 
         [Fact]
-        public void AnEmptyTraceFileSettingTakesTheDefaultPathBesideTheConfigFolder()
+        public void AnEmptyTraceFileSettingTakesTheDefaultPathBesideTheConfigFolderOrItsNextFreeName()
         {
-            using (TraceFile file = new TraceFile(new SysConfig(TestEnv.ConfigFile(_dir, "TraceFile=", "TraceFileSize=4096"))))
+            string config = TestEnv.ConfigFile(_dir, "TraceFile=", "TraceFileSize=4096", "TraceServerPort=" + TestEnv.FreePort());
+            string defaultPath = Path.Combine(TestEnv.Root, "logs", "TelviniaTrace.trc");
+
+            using (TraceFile file = new TraceFile(new SysConfig(config)))
             {
-                Assert.Equal(4096, new FileInfo(Path.Combine(TestEnv.Root, "logs", "TelviniaTrace.trc")).Length);
+                Assert.Equal(4096, new FileInfo(defaultPath).Length);
             }
+
+            File.Delete(defaultPath);
+            Directory.CreateDirectory(defaultPath);
+            new TraceServiceConfig(new SysConfig(config), null).Cleanup();
+            Assert.Equal(4096, new FileInfo(Path.Combine(TestEnv.Root, "logs", "TelviniaTrace-1.trc")).Length);
         }
 
         [Fact]
