@@ -18,7 +18,7 @@ namespace Calbevex.EDL.TraceService
         private const int ShortStopCheckInterval = 100;
 
         private volatile bool _stopped = true;
-        private int _stopCheckInterval = 2500;
+        private int _stopCheckInterval = TraceServiceConfig.StopCheckInterval;
 
         private bool _processed;
         private EventWaitHandle _traceRequestEvent;
