@@ -63,9 +63,9 @@ namespace Calbevex.EDL.TraceService
 				serviceProcessInstaller.Password = null;
 
 				//Specify the Service general info
-				serviceInstaller.DisplayName = "Calbevex Trace Server";
-				serviceInstaller.ServiceName = "TelviniaTraceServer";
-				serviceInstaller.Description = "Collects trace information from Calbevex trace clients.";
+				serviceInstaller.DisplayName = TraceService.DisplayName;
+				serviceInstaller.ServiceName = TraceService.SvcName;
+				serviceInstaller.Description = TraceService.Description;
 				serviceInstaller.StartType = ServiceStartMode.Automatic;
 
 				Installers.Add(serviceProcessInstaller);
