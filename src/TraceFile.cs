@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using Calbevex.Software.Cdnlib.IO;
 using Calbevex.EDL.Configuration;
 
 namespace Calbevex.EDL.TraceService
@@ -15,7 +17,7 @@ namespace Calbevex.EDL.TraceService
         public const int DefaultFileSize = 104857600;
 
         private bool _disposed;
-        private System.Collections.Generic.List<string> _initializationErrors = new System.Collections.Generic.List<string>();
+        private List<string> _initializationErrors = new List<string>();
 
         public TraceFile(ISysConfig config)
         {
@@ -69,12 +71,12 @@ namespace Calbevex.EDL.TraceService
             get { return this.InitializationErrors.Count > 0; }
         }
 
-        public virtual System.Collections.Generic.IList<string> InitializationErrors
+        public virtual IList<string> InitializationErrors
         {
             get { return _initializationErrors; }
         }
 
-        private Calbevex.Software.Cdnlib.IO.ICircularFile BackingStore
+        private ICircularFile BackingStore
         {
             get;
             set;
@@ -106,9 +108,9 @@ namespace Calbevex.EDL.TraceService
             this.BackingStore.Write(data);
         }
 
-        private Calbevex.Software.Cdnlib.IO.ICircularFile CreateBackingStore(ISysConfig config)
+        private ICircularFile CreateBackingStore(ISysConfig config)
         {
-            Calbevex.Software.Cdnlib.IO.ICircularFile backingStore = null;
+            ICircularFile backingStore = null;
             string filePath = this.GetFilePath(config);
             int fileSize = this.GetFileSize(config);
             FileInfo fileInfo = new FileInfo(filePath);
@@ -125,7 +127,7 @@ namespace Calbevex.EDL.TraceService
             }
             else if (fileInfo.Length == fileSize)
             {
-                backingStore = Calbevex.Software.Cdnlib.IO.CircularFile.Open(filePath, FileAccess.ReadWrite, false);
+                backingStore = CircularFile.Open(filePath, FileAccess.ReadWrite, false);
             }
             else
             {
@@ -136,14 +138,14 @@ namespace Calbevex.EDL.TraceService
             return backingStore;
         }
 
-        private Calbevex.Software.Cdnlib.IO.ICircularFile CreateNewTraceFile(int fileSize, string filePath)
+        private ICircularFile CreateNewTraceFile(int fileSize, string filePath)
         {
-            return Calbevex.Software.Cdnlib.IO.CircularFile.Create(filePath, fileSize, FileAccess.ReadWrite, false);
+            return CircularFile.Create(filePath, fileSize, FileAccess.ReadWrite, false);
         }
 
         private static bool IsTraceFileCorrupt(string filePath)
         {
-            return !Calbevex.Software.Cdnlib.IO.CircularFile.IsCircular(filePath) ||
+            return !CircularFile.IsCircular(filePath) ||
                    TraceFileIsCorrupt(filePath);
         }
 
@@ -191,11 +193,11 @@ namespace Calbevex.EDL.TraceService
 
         private static bool TraceFileIsCorrupt(string filePath)
         {
-            using (Calbevex.Software.Cdnlib.IO.CircularFile backingStore = Calbevex.Software.Cdnlib.IO.CircularFile.Open(filePath, FileAccess.Read, false))
+            using (CircularFile backingStore = CircularFile.Open(filePath, FileAccess.Read, false))
             {
                 try
                 {
-                    Calbevex.Software.Cdnlib.IO.CircularFile.Iterator i = backingStore.Read();
+                    CircularFile.Iterator i = backingStore.Read();
                     do { } while (i.MoveNext());
                 }
                 catch (Exception)
