@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -306,16 +307,16 @@ namespace Calbevex.EDL.TraceService
         private void CopyTraceFile(string fileSavePath)
         {
             // copies stay in the trace file's folder
-            string folder = System.IO.Path.GetFullPath(System.IO.Path.GetDirectoryName(_traceConfig.TraceFile.FilePath)) + System.IO.Path.DirectorySeparatorChar;
+            string folder = Path.GetFullPath(Path.GetDirectoryName(_traceConfig.TraceFile.FilePath)) + Path.DirectorySeparatorChar;
 
-            if (!System.IO.Path.GetFullPath(fileSavePath).StartsWith(folder, StringComparison.Ordinal))
+            if (!Path.GetFullPath(fileSavePath).StartsWith(folder, StringComparison.Ordinal))
             {
                 throw new UnauthorizedAccessException(fileSavePath);
             }
 
             lock (_traceFileLock)
             {
-                System.IO.File.Copy(_traceConfig.TraceFile.FilePath, fileSavePath, true);
+                File.Copy(_traceConfig.TraceFile.FilePath, fileSavePath, true);
             }
         }
 
@@ -332,11 +333,9 @@ namespace Calbevex.EDL.TraceService
 
         private void WriteTraceEntries(IList<TelviniaTraceRequest> reqs)
         {
-            int i;
-
             lock (_traceFileLock)
             {
-                for (i = 0; i < reqs.Count; i++)
+                for (int i = 0; i < reqs.Count; i++)
                 {
                     try
                     {
@@ -370,7 +369,7 @@ namespace Calbevex.EDL.TraceService
             }
         }
 
-        private static void SignalEvent(System.Threading.EventWaitHandle e)
+        private static void SignalEvent(EventWaitHandle e)
         {
             if (e != null)
             {
