@@ -11,7 +11,7 @@ namespace Calbevex.EDL.TraceService
             2500;
 
         private int _messageReceiveTimeout;
-        private TcpServer _traceServer;
+        private TcpServer _tcpServer;
         private TraceFile _traceFile;
         private IFileNameGenerator _fileNameGenerator;            
 
@@ -36,11 +36,11 @@ namespace Calbevex.EDL.TraceService
                 );
         }
 
-        public TraceServiceConfig(TraceFile traceFile, TcpServer traceServer, int messageReceiveTimeout)
+        public TraceServiceConfig(TraceFile traceFile, TcpServer tcpServer, int messageReceiveTimeout)
         {
             _fileNameGenerator = new FileNameGenerator();
 
-            this.Init(traceFile, traceServer, messageReceiveTimeout);
+            this.Init(traceFile, tcpServer, messageReceiveTimeout);
         }       
 
         // ---------------------------------------------------------
@@ -49,7 +49,7 @@ namespace Calbevex.EDL.TraceService
 
         public TcpServer TcpServer
         {
-            get { return _traceServer; }
+            get { return _tcpServer; }
         }
 
         public TraceFile TraceFile
@@ -70,9 +70,9 @@ namespace Calbevex.EDL.TraceService
         {
             _traceFile.Close();
 
-            if (!_traceServer.IsShutdown)
+            if (!_tcpServer.IsShutdown)
             {
-                _traceServer.Stop();
+                _tcpServer.Stop();
             }
         }        
 
@@ -108,10 +108,10 @@ namespace Calbevex.EDL.TraceService
             }
         }
 
-        private void Init(TraceFile traceFile, TcpServer traceServer, int messageReceiveTimeout)
+        private void Init(TraceFile traceFile, TcpServer tcpServer, int messageReceiveTimeout)
         {
             _traceFile = traceFile;
-            _traceServer = traceServer;
+            _tcpServer = tcpServer;
             _messageReceiveTimeout = messageReceiveTimeout;
         }
     }
